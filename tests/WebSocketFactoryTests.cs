@@ -40,7 +40,7 @@ public class WebSocketFactoryTests : IAsyncLifetime
         return bytes;
     }
 
-    static Task<List<string>> ReadPackets(WebSocketFactory ws, int count) =>
+    Task<List<string>> ReadPackets(int count) =>
         ws.ReadAllPacketAsync().Select(p => $"{p.Action}:{string.Join(",", p.Data.ToArray())}").Take(count).ToListAsync().AsTask();
 
     [Fact]
@@ -56,7 +56,7 @@ public class WebSocketFactoryTests : IAsyncLifetime
     {
         await ws.SendAsync(Packet(1, 2, 10, 11), WebSocketMessageType.Binary, true);
         await ws.SendAsync(Packet(2, 1, 20), WebSocketMessageType.Binary, true);
-        Assert.Equal(["1:10,11", "2:20"], await ReadPackets(ws, 2));
+        Assert.Equal(["1:10,11", "2:20"], await ReadPackets(2));
     }
 
     [Fact]
@@ -92,7 +92,7 @@ public class WebSocketFactoryTests : IAsyncLifetime
     {
         foreach (var message in new[] { new byte[] { 0, 0, 0, 9 }, Packet(9, -1), Packet(9, 5, 1), Packet(3, 3, 1, 2, 3, 4, 5), Packet(4, 0, 7) })
             await ws.SendAsync(message, WebSocketMessageType.Binary, true);
-        Assert.Equal(["3:1,2,3", "4:"], await ReadPackets(ws, 2));
+        Assert.Equal(["3:1,2,3", "4:"], await ReadPackets(2));
     }
 
     [Fact]

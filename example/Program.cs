@@ -4,12 +4,6 @@ using System.Net.WebSockets;
 using System.Text;
 
 var packets = args.Skip(1).Select(arg => arg.Split(':', 2)).ToList();
-if (args.Length == 0 || packets.Any(parts => parts.Length < 2 || !int.TryParse(parts[0], out _)))
-{
-    Console.WriteLine("usage: Example ws://token@host:port/ action:text ...");
-    return 1;
-}
-
 using var ws = await WebSocketFactory.ConnectAsync(args[0]);
 foreach (var parts in packets)
 {
@@ -22,4 +16,3 @@ foreach (var parts in packets)
 await foreach (var packet in ws.ReadAllPacketAsync().Take(packets.Count))
     Console.WriteLine($"{packet.Action}: {Encoding.UTF8.GetString(packet.Data.Span)}");
 await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "done");
-return 0;

@@ -62,12 +62,12 @@ public class WebSocketFactory : WebSocketFactoryCore
             if (length < 0 || length > data.Length - 8)
                 continue;
 
-            // Data points into the shared receive buffer, so copy it before asking for the next
+            // Data is copied out of the shared receive buffer, so it stays valid after the next
             // packet.
             yield return new WebSocketPacketResult(action, length switch
             {
                 0 => ReadOnlyMemory<byte>.Empty,
-                var size => data.Slice(8, size),
+                var size => data.Slice(8, size).ToArray(),
             });
         }
     }

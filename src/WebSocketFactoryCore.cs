@@ -60,6 +60,12 @@ public partial class WebSocketFactoryCore : WebSocket
         while (!cancellationToken.IsCancellationRequested)
         {
             var result = await inner.ReceiveAsync(memoryMemory, cancellationToken).ConfigureAwait(false);
+            if (result.MessageType == WebSocketMessageType.Close)
+            {
+                if (inner.State == WebSocketState.CloseReceived)
+                    await inner.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, cancellationToken).ConfigureAwait(false);
+                yield break;
+            }
             _buffer.Write(memoryMemory.Span[..result.Count]);
 
             if (result.EndOfMessage)

@@ -40,8 +40,8 @@ public class WebSocketFactoryTests : IAsyncLifetime
         return bytes;
     }
 
-    Task<List<string>> ReadPackets(int count) =>
-        ws.ReadAllPacketAsync().Select(p => $"{p.Action}:{string.Join(",", p.Data.ToArray())}").Take(count).ToListAsync().AsTask();
+    async Task<List<string>> ReadPackets(int count) =>
+        [.. (await ws.ReadAllPacketAsync().Take(count).ToListAsync()).Select(p => $"{p.Action}:{string.Join(",", p.Data.ToArray())}")];
 
     [Fact]
     public async Task ConnectsOnlyWithTheRightToken()
@@ -77,6 +77,13 @@ public class WebSocketFactoryTests : IAsyncLifetime
         Assert.Equal([1, 2, 3], buffer[..result.Count]);
         await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye");
         Assert.Equal((WebSocketState.Closed, WebSocketCloseStatus.NormalClosure, "bye"), (ws.State, ws.CloseStatus, ws.CloseStatusDescription));
+    }
+
+    [Fact]
+    public async Task ReadingEndsAtClose()
+    {
+        await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye");
+        Assert.Empty(await ws.ReadAllAsync().ToListAsync());
     }
 
     [Fact]

@@ -19,11 +19,6 @@ public static class Relay
         app.UseWebSockets();
         app.Run(async context =>
         {
-            if (!context.WebSockets.IsWebSocketRequest)
-            {
-                context.Response.StatusCode = 400;
-                return;
-            }
             if (context.Request.Headers.Authorization != $"Bearer {app.Configuration["token"]}")
             {
                 context.Response.StatusCode = 401;

@@ -48,25 +48,25 @@ public partial class WebSocketFactoryCore : WebSocket
     public override Task<WebSocketReceiveResult> ReceiveAsync(ArraySegment<byte> buffer, CancellationToken cancellationToken = default)
         => inner.ReceiveAsync(buffer, cancellationToken);
 
-    public async IAsyncEnumerable<ReadOnlyMemory<byte>> ReadAllAsync([EnumeratorCancellationAttribute] CancellationToken cancellationToken = default)
+    public async IAsyncEnumerable<ReadOnlyMemory<byte>> ReadAllAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // Each receive reads at most 64 KiB into this pooled block; longer messages arrive over
         // several iterations and are appended to _buffer.
         using var memory = MemoryPool<byte>.Shared.Rent(65536);
-        var memoryMemory = memory.Memory;
+        var block = memory.Memory;
 
         // The loop ends quietly if the token is cancelled between receives; cancellation during a
         // receive surfaces as an exception from ReceiveAsync.
         while (!cancellationToken.IsCancellationRequested)
         {
-            var result = await inner.ReceiveAsync(memoryMemory, cancellationToken).ConfigureAwait(false);
+            var result = await inner.ReceiveAsync(block, cancellationToken).ConfigureAwait(false);
             if (result.MessageType == WebSocketMessageType.Close)
             {
                 if (inner.State == WebSocketState.CloseReceived)
                     await inner.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, cancellationToken).ConfigureAwait(false);
                 yield break;
             }
-            _buffer.Write(memoryMemory.Span[..result.Count]);
+            _buffer.Write(block.Span[..result.Count]);
 
             if (result.EndOfMessage)
             {

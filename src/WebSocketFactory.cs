@@ -3,7 +3,6 @@
  * each whole message from ReadAllAsync into an action code and a payload, both read from an 8-byte
  * big-endian header.
  */
-using System.Buffers;
 using System.Buffers.Binary;
 using System.Net.Security;
 using System.Net.WebSockets;
@@ -49,12 +48,10 @@ public class WebSocketFactory : WebSocketFactoryCore
     {
         await foreach (var data in ReadAllAsync(cancellationToken).ConfigureAwait(false))
         {
-            int action;
-
             if (data.Length < 8)
                 continue;
 
-            action = BinaryPrimitives.ReadInt32BigEndian(data.Span[..4]);
+            var action = BinaryPrimitives.ReadInt32BigEndian(data.Span[..4]);
 
             var length = BinaryPrimitives.ReadInt32BigEndian(data.Span[4..8]);
             // Messages whose declared length is negative or runs past the message are dropped;
